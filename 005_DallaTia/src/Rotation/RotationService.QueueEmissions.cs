@@ -1,0 +1,7 @@
+using DallaTia.Models;
+
+namespace DallaTia.Rotation;
+
+public partial class RotationService
+{
+}
