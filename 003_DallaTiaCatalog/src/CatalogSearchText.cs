@@ -24,7 +24,7 @@ public static class CatalogSearchText
     }
 
     /// <summary>Drops apostrophes and collapses other non-alphanumeric runs to single spaces.</summary>
-    private static string Clean(string text)
+    internal static string Clean(string text)
     {
         var chars = new StringBuilder(text.Length);
         foreach (var ch in text)
