@@ -71,7 +71,7 @@ public sealed class MidiPedal : IDisposable
         MidiControl? control = (status & 0xF0) switch
         {
             0xB0 => new MidiControl(MidiControlKind.ControlChange, channel, data1),
-            0x90 when data2 > 0 => new MidiControl(MidiControlKind.NoteOn, channel, data1),
+            0x90 when data2 > 0 => new MidiControl(MidiControlKind.Note, channel, data1),
             0xC0 => new MidiControl(MidiControlKind.ProgramChange, channel, data1),
             _ => null
         };

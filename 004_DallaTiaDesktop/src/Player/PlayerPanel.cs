@@ -443,7 +443,7 @@ public sealed class PlayerPanel : UserControl
         {
             switch (_player.State)
             {
-                case PlaybackState.NotPlaying:
+                case PlaybackState.Stopped:
                     if (PlayWanted is not null) await PlayWanted();
                     break;
                 case PlaybackState.Paused:
@@ -687,7 +687,7 @@ public sealed class PlayerPanel : UserControl
         _pause.IsEnabled = separate && playing;
         // Play is on when pressing it would do something.
         _play.IsEnabled = separate ? !playing && (state == PlaybackState.Paused || canPlay)
-                                   : state != PlaybackState.NotPlaying || canPlay;
+                                   : state != PlaybackState.Stopped || canPlay;
         string tip;
         switch (state)
         {
@@ -712,7 +712,7 @@ public sealed class PlayerPanel : UserControl
         }
         // Stop stays on with nothing playing while a run is going or a song waits on the fade, so
         // either can still be stopped.
-        _stop.IsEnabled = state != PlaybackState.NotPlaying || _runActive || _waitingForFiller is not null;
+        _stop.IsEnabled = state != PlaybackState.Stopped || _runActive || _waitingForFiller is not null;
         _restart.IsEnabled = _lastPlayed is not null;   // once a song has played
         _key.IsEnabled = _player.Current is not null;
         _tempo.IsEnabled = _player.Current is not null;
@@ -902,7 +902,7 @@ public sealed class PlayerPanel : UserControl
                 // Alt+U reaches Play only when Play doubles as the pause. With nothing loaded,
                 // Play would start a song instead, so Alt+U then does nothing.
                 button = _settings.Settings.SeparatePauseButton ? _pause
-                    : _player.State != PlaybackState.NotPlaying ? _play
+                    : _player.State != PlaybackState.Stopped ? _play
                     : null;
                 break;
             case Key.T:
@@ -930,9 +930,9 @@ public sealed class PlayerPanel : UserControl
     {
         Button? button = action switch
         {
-            PedalAction.Pause => _pause?.IsVisible == true && _pause.IsEffectivelyEnabled ? _pause : _play,
+            PedalAction.PlayPause => _pause?.IsVisible == true && _pause.IsEffectivelyEnabled ? _pause : _play,
             PedalAction.Stop => _stop,
-            PedalAction.Back => _restart,
+            PedalAction.Restart => _restart,
             _ => null,
         };
         // An off button ignores the pedal, so the pedal can't act where a click couldn't.

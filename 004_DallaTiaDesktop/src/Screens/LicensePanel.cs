@@ -266,13 +266,13 @@ public sealed class LicensePanel : StackPanel
                 Say("That isn't a licence key we know. Check it against the one you were given when you bought DallaTia.");
                 break;
 
-            case ActivationStatus.Refunded:
+            case ActivationStatus.Revoked:
                 Say("That licence was refunded, so it can't be activated.");
                 break;
 
             // If the server reports all seats taken but names no computers, there is nothing to
             // choose from, so this falls through to the generic message.
-            case ActivationStatus.AlreadyInUse when result.InUseOn.Count > 0:
+            case ActivationStatus.InUseElsewhere when result.InUseOn.Count > 0:
                 Say($"This licence is already in use on {result.InUseOn.Count} computers, which is as many as it allows.");
                 _computers.ItemsSource = result.InUseOn.Select(pc => new Choice(pc)).ToList();
                 // The first computer is preselected so "Free up and activate here" always has a

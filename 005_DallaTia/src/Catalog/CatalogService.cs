@@ -21,19 +21,19 @@ public class CatalogService
 
     // The triggers keep the external content index (CatalogSearch) in step with CatalogSongs row by
     // row. Bulk writes drop them and rebuild the index once afterwards instead.
-    private const string SearchInsertTrigger = """
+    internal const string SearchInsertTrigger = """
         CREATE TRIGGER CatalogSongs_SearchInsert AFTER INSERT ON CatalogSongs BEGIN
             INSERT INTO CatalogSearch(rowid, SearchText) VALUES (new.Id, new.SearchText);
         END;
         """;
 
-    private const string SearchDeleteTrigger = """
+    internal const string SearchDeleteTrigger = """
         CREATE TRIGGER CatalogSongs_SearchDelete AFTER DELETE ON CatalogSongs BEGIN
             INSERT INTO CatalogSearch(CatalogSearch, rowid, SearchText) VALUES ('delete', old.Id, old.SearchText);
         END;
         """;
 
-    private const string SearchUpdateTrigger = """
+    internal const string SearchUpdateTrigger = """
         CREATE TRIGGER CatalogSongs_SearchUpdate AFTER UPDATE OF SearchText ON CatalogSongs BEGIN
             INSERT INTO CatalogSearch(CatalogSearch, rowid, SearchText) VALUES ('delete', old.Id, old.SearchText);
             INSERT INTO CatalogSearch(rowid, SearchText) VALUES (new.Id, new.SearchText);
@@ -537,19 +537,24 @@ public class CatalogService
             using var db = dbFactory.CreateDbContext();
             var matching = Matching(db, text, kind, inPath);
 
-            var query = sort switch
+            // The column sorted on, then the one that breaks its ties; a later page starts after
+            // the last song shown, in the same order.
+            var (first, then) = sort.Column switch
             {
-                CatalogSort.Date => after is null ? matching.OrderBy(s => s.ModifiedAt)
-                    : matching.Where(s => s.ModifiedAt > after.ModifiedAt)
-                              .OrderBy(s => s.ModifiedAt),
-                CatalogSort.Songs => after is null ? matching.OrderBy(s => s.SongName).ThenBy(s => s.ArtistName)
-                    : matching.Where(s => s.SongName.CompareTo(after.SongName) > 0 || (s.SongName == after.SongName && s.ArtistName.CompareTo(after.ArtistName) > 0))
-                              .OrderBy(s => s.SongName)
-                              .ThenBy(s => s.ArtistName),
-                _ => after is null ? matching.OrderBy(s => s.ArtistName).ThenBy(s => s.SongName) : matching.Where(s => s.ArtistName.CompareTo(after.ArtistName) > 0 || (s.ArtistName == after.ArtistName && s.SongName.CompareTo(after.SongName) > 0))
-                              .OrderBy(s => s.ArtistName)
-                              .ThenBy(s => s.SongName),
+                CatalogSortColumn.Song => (nameof(CatalogSong.SongName), nameof(CatalogSong.ArtistName)),
+                CatalogSortColumn.Disc => (nameof(CatalogSong.DiscName), nameof(CatalogSong.SongName)),
+                _ => (nameof(CatalogSong.ArtistName), nameof(CatalogSong.SongName)),
             };
+            if (after is not null)
+            {
+                string afterFirst = PropertyValue(after, first), afterThen = PropertyValue(after, then);
+                matching = sort.Descending
+                    ? matching.Where(s => EF.Property<string>(s, first).CompareTo(afterFirst) < 0 || (EF.Property<string>(s, first) == afterFirst && EF.Property<string>(s, then).CompareTo(afterThen) < 0))
+                    : matching.Where(s => EF.Property<string>(s, first).CompareTo(afterFirst) > 0 || (EF.Property<string>(s, first) == afterFirst && EF.Property<string>(s, then).CompareTo(afterThen) > 0));
+            }
+            var query = sort.Descending
+                ? matching.OrderByDescending(s => EF.Property<string>(s, first)).ThenByDescending(s => EF.Property<string>(s, then))
+                : matching.OrderBy(s => EF.Property<string>(s, first)).ThenBy(s => EF.Property<string>(s, then));
 
             // A limit of zero or less means no limit.
             return (limit > 0 ? query.Take(limit) : query).ToList();
@@ -614,9 +619,9 @@ public class CatalogService
             if (song.ArtistCommaFixed)
                 // A fixed artist name stays fixed.
                 parsed = parsed with { ArtistName = ArtistNames.WithoutComma(parsed.ArtistName) };
-            // In ChronologicalSequenceOnly format the swap is not reapplied, even for a song
+            // In WholeName format the swap is not reapplied, even for a song
             // marked swapped.
-            if (song.NamesSwapped && format != CatalogFileNameFormat.ChronologicalSequenceOnly)
+            if (song.NamesSwapped && format != CatalogFileNameFormat.WholeName)
                 // A track that was swapped once shouldn't come back the other way.
                 parsed = parsed with { SongName = parsed.ArtistName, ArtistName = parsed.SongName };
             var searchText = CatalogSearchText.For(song.FilePath, parsed);
@@ -863,7 +868,7 @@ public class CatalogService
         return kind switch
         {
             SongKind.Karaoke => query.Where(s => s.AudioOnly != true),
-            SongKind.Audio => query.Where(s => s.AudioOnly == true),
+            SongKind.AudioOnly => query.Where(s => s.AudioOnly == true),
             _ => query,
         };
     }
