@@ -536,7 +536,7 @@ public sealed partial class RotationScreen : IScreen
         // The queue is one performer holding every song; a rotation is the list of performers.
         _performers = InQueue
             ? new List<Performer> { await _rotation.GetQueueAsync() }
-            : await _rotation.GetAsync();
+            : await _rotation.ListQueueAsync();
         _nextUpPerformerId = InQueue ? null : _performers.Find(p => p.NextUp)?.Id;
         ShowSingers(selectPerformerId, selectIndex);
         PublishUpNext();
@@ -642,7 +642,7 @@ public sealed partial class RotationScreen : IScreen
             return;
         }
         var performers = Performers;
-        var saved = await _rotation.GetSavedSingersAsync();
+        var saved = await _rotation.GetSingersAsync();
         var choice = await SingerChoiceWindow.AskAsync(_view, song, performers, saved, SelectedPerformer);
         if (choice is null) return;
         var newName = choice.SavedSinger?.Name ?? choice.NewSingerName!;
@@ -662,7 +662,7 @@ public sealed partial class RotationScreen : IScreen
         List<RotationService.SavedSinger> saved;
         try
         {
-            saved = await _rotation.GetSavedSingersAsync();
+            saved = await _rotation.GetSingersAsync();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -696,7 +696,7 @@ public sealed partial class RotationScreen : IScreen
         List<RotationService.SavedSinger> singers;
         try
         {
-            singers = await _rotation.GetSavedSingersAsync();
+            singers = await _rotation.GetSingersAsync();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -780,7 +780,7 @@ public sealed partial class RotationScreen : IScreen
             || fromIndex == toIndex
             || toIndex < 0 || toIndex >= performer.Songs.Count
             || fromIndex < 0 || fromIndex >= performer.Songs.Count) return;
-        await _rotation.MoveSongAsync(performer.Songs[fromIndex].Id, toIndex);
+        await _rotation.MoveSongInQueueAsync(performer.Songs[fromIndex].Id, toIndex);
         await LoadRotationAsync(selectPerformerId: performer.Id);
         // After the reload, the moved song sits at toIndex, so that place is selected again.
         SelectSong(toIndex);
@@ -894,7 +894,7 @@ public sealed partial class RotationScreen : IScreen
         var keyChange = SongKey.Clamp(song.KeyChange + offset);
         if (keyChange == song.KeyChange) return;
         var index = SongIndex;
-        var historyChanged = await _rotation.ChangeSongKeyAsync(song.Id, keyChange);
+        var historyChanged = await _rotation.SetKeyChangeAsync(song.Id, keyChange);
         // When the song is playing and its key can't be changed live, the new key is still saved
         // and takes effect next time.
         if (_playback.Current?.PerformerSongId == song.Id && !_playback.SetKeyChange(keyChange))
@@ -1023,10 +1023,10 @@ public sealed partial class RotationScreen : IScreen
         if (SelectedPerformer is not { SingerId: not null } performer) return;
         var name = await NameWindow.AskAsync(_view, "Rename the Singer", "&Name:", performer.SingerName);
         if (name is null || name == performer.SingerName) return;
-        var result = await _rotation.RenameSingerAsync(performer.Id, name);
+        var result = await _rotation.RenamePerformerAsync(performer.Id, name);
         switch (result)
         {
-            case RotationService.RenameResult.Duplicate:
+            case RotationService.RenameResult.NameInRotation or RotationService.RenameResult.NameSaved:
                 await Dialogs.ShowAsync(_view, "There is already a singer with that name.", "Rename the Singer");
                 return;
         }
@@ -1042,7 +1042,7 @@ public sealed partial class RotationScreen : IScreen
         if (!await Dialogs.AskAsync(_view, "Make " + performer.SingerName + " a one-off singer? " +
             "They stay in the rotation with their songs, but are taken off Singers & Sets, with the songs saved for them tonight.",
             "Make One-off")) return;
-        if (await _rotation.MakeOneOffAsync(performer.Id) == RotationService.SavedChange.Used)
+        if (await _rotation.SaveOrderAsync(performer.Id) == RotationService.SavedChange.SavedBefore)
         {
             await Dialogs.ShowAsync(_view, performer.SingerName + " was saved before tonight, or has songs from before tonight, so they " +
                 "stay a saved singer: making them a one-off would lose those. To take them off for good, remove them on the Singers & Sets screen.", "Make One-off");
@@ -1056,7 +1056,7 @@ public sealed partial class RotationScreen : IScreen
     private async Task SaveSingerAsync()
     {
         if (!CanRename || SelectedPerformer is not { SingerId: null } performer) return;
-        if (await _rotation.SavePerformerAsSingerAsync(performer.Id) == RotationService.SavedChange.Name)
+        if (await _rotation.SaveSingerAsync(performer.Id) == RotationService.SavedChange.NameSaved)
         {
             await Dialogs.ShowAsync(_view, "There's already a saved singer or set list called " + performer.SingerName +
                 ". If that's someone else, rename this singer first (right-click, Rename).", "Save Singer");

@@ -73,7 +73,7 @@ public partial class RotationService
 
         int? oldPosition = await db.Performers
             .Where(p => p.Id == performerId)
-            .Select(p => p.Position)
+            .Select(p => (int?)p.Position)
             .SingleOrDefaultAsync();
 
         if (oldPosition is null) return;
@@ -228,7 +228,7 @@ public partial class RotationService
 
         int? position = await db.Performers
             .Where(p => p.Id == performerId)
-            .Select(p => p.Position)
+            .Select(p => (int?)p.Position)
             .SingleOrDefaultAsync();
 
         // An unknown performer leaves the rotation untouched.

@@ -5,11 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace DallaTia.Rotation;
 
-public partial class RotationService(
-    IDbContextFactory<AppDbContext> contextFactory,
-    ICatalogIndexer catalog,
-    ICachedPictureSetResolver pictureSets,
-    CdgService cdgService)
+public partial class RotationService
 {
     /// <summary>
     /// Appends <paramref name="song"/> to <paramref name="performerId"/>'s queue and returns

@@ -9,15 +9,11 @@ namespace DallaTia.Rotation;
 public partial class RotationService(IDbContextFactory<AppDbContext> dbFactory, CatalogService catalog)
 {
     internal const string QueueName = "Queue";
-    /// <summary>
-    /// The work runs on the thread pool, so a caller on the UI thread is not held up by the
-    /// database read.
-    /// </summary>
-    public Task<List<Performer>> GetAsync() => Task.Run(async () =>
-    {
-        await using var db = await dbFactory.CreateDbContextAsync();
-        return await BuildFull(db).ToListAsync();
-    });
+
+    // The pieces of this class name the one factory four ways.
+    private IDbContextFactory<AppDbContext> wg => dbFactory;
+    private IDbContextFactory<AppDbContext> contextFactory => dbFactory;
+    private IDbContextFactory<AppDbContext> _dbContextFactory => dbFactory;
 
     public async Task<Performer> AddPerformerAsync(string name, bool oneOff)
     {
@@ -27,6 +23,10 @@ public partial class RotationService(IDbContextFactory<AppDbContext> dbFactory, 
         var db = await dbFactory.CreateDbContextAsync();
         try
         {
+            // A singer for more than tonight is saved, and joins at the end of the rotation.
+            if (!oneOff)
+                performer.SingerId = await SingerService.FindOrCreateIdAsync(db, performer.SingerName);
+            performer.Position = (await db.Performers.MaxAsync(p => (int?)p.Position) ?? 0) + 1;
             db.Performers.Add(performer);
             await db.SaveChangesAsync();
             // The caller gets an empty song list rather than null, without another read.
@@ -48,8 +48,6 @@ public partial class RotationService(IDbContextFactory<AppDbContext> dbFactory, 
             .Select(p => new QueueSinger(p.SingerName, p.SingerId))
             .SingleAsync();
 
-        await using var tx = await db.Database.BeginTransactionAsync();
-
         // If the singer has a remembered key for this exact file, it wins
         // over the one passed in.
         if (resolved.SingerId is int savedSingerId)
@@ -70,15 +68,7 @@ public partial class RotationService(IDbContextFactory<AppDbContext> dbFactory, 
                 keyChange = remembered;
         }
 
-        // A negative duration counts as 0.
-        var span = Math.Max(0, song.Duration);
-
-        await db.PerformerSongs.Where(s => s.Id == 0).ExecuteUpdateAsync(setters => setters
-                .SetProperty(x => x.SingerName, resolved.Name)
-                .SetProperty(x => x.SingerId, resolved.SingerId));
-        await tx.CommitAsync();
-
-        return new(span);
+        return await AddSongToRotationAsync(song, performerId, singer, insertIndex, keyChange);
     }
 
     /// <summary>
@@ -105,50 +95,6 @@ public partial class RotationService(IDbContextFactory<AppDbContext> dbFactory, 
         await db.SaveChangesAsync();
 
         return await QueryQueue(db).FirstAsync();
-    });
-
-    /// <summary>Newest-sung first: each singer once, with whatever key they
-    /// last used — the queue editor's singer picker.</summary>
-    public Task<List<SavedSinger>> GetSavedSingersAsync() => Task.Run(async () =>
-    {
-        await using var db = await dbFactory.CreateDbContextAsync();
-
-        var history = await (
-            from h in db.SingerHistory
-            group h by new { h.SingerId, h.SingerName } into g
-            orderby g.Max(x => x.SungAt) descending
-            select new
-            {
-                // Grouping uses the id and the name together, so one name can show up under
-                // several ids, or with no id. The case-insensitive merge below collapses these.
-                g.Key.SingerId,
-                g.Key.SingerName,
-                KeyChange = g.OrderByDescending(x => x.SungAt).First().KeyChange
-            }).ToListAsync();
-
-        var roster = await db.Singers
-            .Select(s => new { s.Id, s.Name })
-            .ToListAsync();
-
-        // These are roster singers already listed from history. The rest of the roster is appended
-        // after them with key 0.
-        var known = history.Where(h => h.SingerId is not null).Select(h => h.SingerId!.Value).ToHashSet();
-
-        // History rows whose singer has left the roster are dropped, but name-only rows (null
-        // SingerId) stay. Names are then merged case-insensitively. Because history is already
-        // newest-first, the first row in each group carries the latest key.
-        return
-        [
-            .. from ahead in history
-               where ahead.SingerId is null || roster.Any(s => s.Id == ahead.SingerId)
-               group ahead by ahead.SingerName.ToLowerInvariant() into g
-               let first = g.First()
-               select new SavedSinger(first.SingerId, first.SingerName, first.KeyChange),
-
-            .. from s in roster
-               where !known.Contains(s.Id)
-               select new SavedSinger(s.Id, s.Name, 0)
-        ];
     });
 
     /// <summary>
@@ -209,58 +155,6 @@ public partial class RotationService(IDbContextFactory<AppDbContext> dbFactory, 
         await using var db = await dbFactory.CreateDbContextAsync();
         // This deletes this performer's songs only. The performer row stays.
         await db.PerformerSongs.Where(s => s.PerformerId == performerId).ExecuteDeleteAsync();
-    }
-
-    /// <summary>Drop the song at <paramref name="toIndex"/> counting from the
-    /// top — 0 is now playing, 1 goes in next and so on.</summary>
-    public async Task MoveSongAsync(int songId, int toIndex)
-    {
-        await using var db = await dbFactory.CreateDbContextAsync();
-        await using var tx = await db.Database.BeginTransactionAsync();
-
-        // The song the caller saw may have gone since.
-        var song = await db.PerformerSongs.AsNoTracking()
-            .SingleOrDefaultAsync(s => s.Id == songId);
-        // If the song is gone, there is nothing to move, and the transaction is never committed.
-        if (song is null) return;
-
-        var siblings = await db.PerformerSongs
-            .AsNoTracking()
-            .Where(s => s.PerformerId == song.PerformerId && s.Id != songId)
-            .OrderBy(s => s.Position)
-            .Select(s => new QueueSong(
-                s.Id, s.PlayedAt, 0, 0, 0, 0, null, null, Break.None, null))
-            .ToListAsync();
-
-        var track = QueuePlayback.Track(siblings);
-        var to = Math.Clamp(
-            siblings.Count == 0
-                ? 0
-                : track.Find(i => i < siblings.Count && siblings[i].PlayedAt is null),
-            0, track.Count);
-
-        var at = track[Math.Clamp(toIndex, 0, track.Count)];
-        var before = at < siblings.Count ? siblings[at] : null;
-
-        // The other songs at or after the target move down first, so the moved song can take the
-        // target position without sharing it.
-        await db.PerformerSongs
-            .Where(s => s.PerformerId == song.PerformerId && s.Position >= to
-                        && s.Id != songId)
-            .ExecuteUpdateAsync(s => s.SetProperty(x => x.Position, x => x.Position + 1));
-
-        // The moved song joins the backup group and offset of the song it now sits before. At the
-        // end, with no song after it, it gets no group and offset 0.
-        var group = before?.BackupGroupId;
-        var offset = before?.BackupOffset ?? 0;
-
-        await db.PerformerSongs.Where(s => s.Id == songId)
-            .ExecuteUpdateAsync(s => s
-                .SetProperty(x => x.Position,      to)
-                .SetProperty(x => x.BackupGroupId, group)
-                .SetProperty(x => x.BackupOffset,  offset));
-
-        await tx.CommitAsync();
     }
 
     /// <summary>Drop every song already played and close the gap — what "delete

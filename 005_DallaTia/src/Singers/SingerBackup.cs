@@ -225,7 +225,7 @@ public partial class SingerBackup(IDbContextFactory<AppDbContext> dbFactory)
                     FilePath = filePath,
                     KeyChange = SongKey.Clamp(song.KeyChange),
                     SungAt = song.SungAt,
-                    BreakBefore = Enum.IsDefined(song.BreakBefore) ? song.BreakBefore : Break.Up,
+                    BreakBefore = Enum.IsDefined(song.BreakBefore) ? song.BreakBefore : Break.None,
                     BreakBeforeMs = song.BreakBeforeMs,
                     Position = position++,
                 });
@@ -272,5 +272,22 @@ public partial class SingerBackup(IDbContextFactory<AppDbContext> dbFactory)
         /// the catalog twice to get the same answer.
         /// </summary>
         private readonly Dictionary<(string Name, string Artist, string? Disc), string?> _found = [];
+
+        /// <summary>The catalog's file for a song by title and artist, ignoring case: a copy on the
+        /// same disc over one on any other, and a readable one over one that isn't. Null when the
+        /// catalog hasn't the song.</summary>
+        public async Task<string?> FindAsync(BackupSong song)
+        {
+            var key = (song.SongName, song.ArtistName, song.DiscName);
+            if (_found.TryGetValue(key, out var known))
+                return known;
+
+            string name = song.SongName.ToLower(), artist = song.ArtistName.ToLower(), disc = (song.DiscName ?? "").ToLower();
+            return _found[key] = await db.CatalogSongs.AsNoTracking()
+                .Where(s => s.SongName.ToLower() == name && s.ArtistName.ToLower() == artist)
+                .OrderByDescending(s => (s.DiscName ?? "").ToLower() == disc).ThenBy(s => s.Unreadable)
+                .Select(s => s.FilePath)
+                .FirstOrDefaultAsync();
+        }
     }
 }
