@@ -537,8 +537,8 @@ public class CatalogService
             using var db = dbFactory.CreateDbContext();
             var matching = Matching(db, text, kind, inPath);
 
-            // The column sorted on, then the one that breaks its ties; a later page starts after
-            // the last song shown, in the same order.
+            // The column sorted on, then the one that breaks its ties, then the id, so a later page
+            // starts just after the last song shown, in the same order; a missing disc sorts as "".
             var (first, then) = sort.Column switch
             {
                 CatalogSortColumn.Song => (nameof(CatalogSong.SongName), nameof(CatalogSong.ArtistName)),
@@ -547,14 +547,17 @@ public class CatalogService
             };
             if (after is not null)
             {
-                string afterFirst = PropertyValue(after, first), afterThen = PropertyValue(after, then);
+                string afterFirst = PropertyValue(after, first) ?? "", afterThen = PropertyValue(after, then) ?? "";
+                var afterId = after.Id;
                 matching = sort.Descending
-                    ? matching.Where(s => EF.Property<string>(s, first).CompareTo(afterFirst) < 0 || (EF.Property<string>(s, first) == afterFirst && EF.Property<string>(s, then).CompareTo(afterThen) < 0))
-                    : matching.Where(s => EF.Property<string>(s, first).CompareTo(afterFirst) > 0 || (EF.Property<string>(s, first) == afterFirst && EF.Property<string>(s, then).CompareTo(afterThen) > 0));
+                    ? matching.Where(s => (EF.Property<string>(s, first) ?? "").CompareTo(afterFirst) < 0 || ((EF.Property<string>(s, first) ?? "") == afterFirst
+                        && ((EF.Property<string>(s, then) ?? "").CompareTo(afterThen) < 0 || ((EF.Property<string>(s, then) ?? "") == afterThen && s.Id < afterId))))
+                    : matching.Where(s => (EF.Property<string>(s, first) ?? "").CompareTo(afterFirst) > 0 || ((EF.Property<string>(s, first) ?? "") == afterFirst
+                        && ((EF.Property<string>(s, then) ?? "").CompareTo(afterThen) > 0 || ((EF.Property<string>(s, then) ?? "") == afterThen && s.Id > afterId))));
             }
             var query = sort.Descending
-                ? matching.OrderByDescending(s => EF.Property<string>(s, first)).ThenByDescending(s => EF.Property<string>(s, then))
-                : matching.OrderBy(s => EF.Property<string>(s, first)).ThenBy(s => EF.Property<string>(s, then));
+                ? matching.OrderByDescending(s => EF.Property<string>(s, first) ?? "").ThenByDescending(s => EF.Property<string>(s, then) ?? "").ThenByDescending(s => s.Id)
+                : matching.OrderBy(s => EF.Property<string>(s, first) ?? "").ThenBy(s => EF.Property<string>(s, then) ?? "").ThenBy(s => s.Id);
 
             // A limit of zero or less means no limit.
             return (limit > 0 ? query.Take(limit) : query).ToList();
@@ -881,8 +884,8 @@ public class CatalogService
     public Task<bool> FindAudioOnlyAsync()
         => Task.Run(FindAudioOnly);
 
-    internal static string PropertyValue(CatalogSong song, string property)
-        => (string)typeof(CatalogSong).GetProperty(property)!.GetValue(song)!;
+    internal static string? PropertyValue(CatalogSong song, string property)
+        => (string?)typeof(CatalogSong).GetProperty(property)!.GetValue(song);
 
     private bool FindAudioOnly()
     {

@@ -26,7 +26,7 @@ public static class SongFiles
         if (!Has(AudioExtensions, filePath))
             return false;
         var cdg = Path.ChangeExtension(filePath, ".cdg");
-        return cdgFiles?.Contains(cdg) == false || (cdgFiles is null && !CdgBeside(filePath));
+        return cdgFiles?.Contains(cdg) == false || (cdgFiles is null && CdgFor(filePath) is null);
     }
 
     public static Found Find(string folder, IProgress<int>? progress = null, CancellationToken cancellationToken = default)
@@ -55,11 +55,12 @@ public static class SongFiles
     private static bool Has(string[] extensions, string filePath) =>
         extensions.Contains(Path.GetExtension(filePath), StringComparer.OrdinalIgnoreCase);
 
-    // A case-sensitive disk may hold Song.CDG beside Song.mp3.
-    private static bool CdgBeside(string filePath) =>
-        Directory.Exists(Path.GetDirectoryName(filePath)) &&
-        Directory.EnumerateFiles(Path.GetDirectoryName(filePath)!, Path.GetFileNameWithoutExtension(filePath) + ".cdg",
-            new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }).Any();
+    /// <summary>The .cdg of the same name beside a song's file, or null; a case-sensitive disk may hold Song.CDG beside Song.mp3.</summary>
+    public static string? CdgFor(string filePath) =>
+        Directory.Exists(Path.GetDirectoryName(filePath))
+            ? Directory.EnumerateFiles(Path.GetDirectoryName(filePath)!, Path.GetFileNameWithoutExtension(filePath) + ".cdg",
+                new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }).FirstOrDefault()
+            : null;
 
     private static bool ZipHasCdg(string filePath)
     {
@@ -70,7 +71,7 @@ public static class SongFiles
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {
-            // A zip that can't be read is left as karaoke; the scan marks it unreadable.
+            // A zip that can't be read is left as karaoke; playing it reports what is wrong.
             return true;
         }
     }
