@@ -259,12 +259,12 @@ private double _endMs;
         // moves newly loaded songs to the new output without building new channels.
         Func<int> karaokeDevice = () => this._karaokeDevice;
         Func<int> fillerDevice = () => this._fillerDevice;
-        this._decks[0] = new BassChannel(karaokeDevice, this.OnSongFinished, keyOutput: null);
-        this._decks[1] = new BassChannel(karaokeDevice, this.OnSongFinished, keyOutput: null);
-        this._music = new BassChannel(fillerDevice, this.OnSoundFinished, keyOutput: null);
-        this._secondMusic = new BassChannel(fillerDevice, this.OnSoundFinished, keyOutput: null);
+        this._decks[0] = new BassChannel(karaokeDevice, this.OnSongFinished, opened: null);
+        this._decks[1] = new BassChannel(karaokeDevice, this.OnSongFinished, opened: null);
+        this._music = new BassChannel(fillerDevice, this.OnSoundFinished, opened: null);
+        this._secondMusic = new BassChannel(fillerDevice, this.OnSoundFinished, opened: null);
         this._effects = new BassChannel(
-            karaokeDevice, this.OnSoundFinished, keyOutput: effect => effect.ApplyEqualizer(this._settings.Settings));
+            karaokeDevice, this.OnSoundFinished, opened: effect => effect.ApplyEqualizer(this._settings.Settings));
 
         // Both handlers are attached only here, behind the IsInitialized check, so each timer gets
         // exactly one handler.

@@ -1,0 +1,22 @@
+using Avalonia.Headless;
+
+// One Avalonia for the whole test assembly, since Avalonia is set up once per process.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
+
+namespace DallaTia.Tests;
+
+/// <summary>Runs code on Avalonia's UI thread, headless. Its dispatcher only runs timers and posts while
+/// something is dispatched, so waiting for them is done here too.</summary>
+public static class Ui
+{
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(Ui).Assembly);
+
+    public static Task Run(Action action) => Session.Dispatch(action, CancellationToken.None);
+
+    public static Task<T> Run<T>(Func<T> func) => Session.Dispatch(func, CancellationToken.None);
+
+    /// <summary>Waits on the UI thread, so timers and posts run meanwhile.</summary>
+    public static Task<T> Await<T>(Func<Task<T>> wait) => Session.Dispatch(wait, CancellationToken.None);
+
+    public static Task Await(Func<Task> wait) => Await(async () => { await wait(); return true; });
+}
