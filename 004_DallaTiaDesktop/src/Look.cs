@@ -23,7 +23,7 @@ public static class Look
     public static readonly SolidColorBrush Chosen = new();
 
     // Adds a view to a grid.
-    public static void Put (Grid grid, Avalonia.Controls.Control view, int row, int column = 0, int columnSpan = 1)
+    public static void Put (Grid grid, Avalonia.Controls.Control view, int row = 0, int column = 0, int columnSpan = 1)
     {
         Grid.SetRow(view, row);
         Grid.SetColumn(view, column);

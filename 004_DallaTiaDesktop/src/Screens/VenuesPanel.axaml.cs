@@ -42,9 +42,9 @@ public sealed class VenuesPanel : Grid
             Spacing = 6,
             Children =
             {
-                _add = new Button { Content = "Add...", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch },
-                _rename = new Button { Content = "Rename...", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch },
-                _remove = new Button { Content = "Remove", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch },
+                (_add = new Button { Content = "Add...", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch }),
+                (_rename = new Button { Content = "Rename...", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch }),
+                (_remove = new Button { Content = "Remove", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch }),
             },
         };
         Look.Put(this, buttons, 1, 1);
