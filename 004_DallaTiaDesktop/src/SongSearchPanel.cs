@@ -244,7 +244,7 @@ public sealed partial class SongSearchPanel : UserControl
             var kind = audioOnly ? SongKind.AudioOnly : SongKind.Karaoke;
             var matches = await _catalog.CountAsync(text, searching.Token, kind);
             var found = listing && matches > 0
-                ? await _catalog.SearchAsync(text, limit: SongsAtATime, ct: searching.Token,
+                ? await _catalog.SearchAsync(text, after: null, limit: SongsAtATime, cancellationToken: searching.Token,
                     kind: kind, sort: sort)
                 : new List<CatalogSong>();
             // Checked before any field is touched, so a search overtaken while awaiting never

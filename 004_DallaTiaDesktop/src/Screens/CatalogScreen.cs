@@ -31,7 +31,7 @@ public sealed class CatalogScreen : IScreen
   }
 
   private static readonly FormatChoice[] Formats = CatalogFileNameParser.Formats
-      .Select(f => new FormatChoice(f.Format, f.Label)).ToArray();
+      .Select(f => new FormatChoice(f.value, f.description)).ToArray();
 
   // The folders box shows at most five at a time, so a long list of folders can't push the rest
   // of the screen down; more than five wait behind the scrollbar.
@@ -224,7 +224,7 @@ public sealed class CatalogScreen : IScreen
     try
     {
       counts = await _catalog.CountInFoldersAsync(folders.Select(f => f.Path).ToList());
-      total = await _catalog.CountAsync();
+      total = await _catalog.CountAsync("");
     }
     catch (Exception ex)
     {
@@ -314,7 +314,7 @@ public sealed class CatalogScreen : IScreen
     {
       var names = CatalogFileNameParser.Parse(file, format);
       return new ExampleRow(
-          names.ArtistName != "" ? names.ArtistName : format == CatalogFileNameFormat.ArtistAndSong ? "" : "(none found)",
+          names.ArtistName != "" ? names.ArtistName : format == CatalogFileNameFormat.WholeName ? "" : "(none found)",
           names.SongName,
           names.DiscName ?? "",
           Path.GetFileName(file));
@@ -436,8 +436,8 @@ public sealed class CatalogScreen : IScreen
     var working = stage switch
     {
       CatalogService.ScanStage.Finding => done == 0 ? "Looking for songs..." : $"Looking for songs... {done:N0} found",
-      CatalogService.ScanStage.Reading => $"Checking songs already in the catalog... {done:N0} of {total:N0}",
-      CatalogService.ScanStage.Syncing => $"Saving changed song names... {done:N0} of {total:N0}",
+      CatalogService.ScanStage.Checking => $"Checking songs already in the catalog... {done:N0} of {total:N0}",
+      CatalogService.ScanStage.Updating => $"Saving changed song names... {done:N0} of {total:N0}",
       CatalogService.ScanStage.Removing => total == 1
           ? "Removing 1 song whose file is gone..."
           : $"Removing {total:N0} songs whose files are gone...",
@@ -445,7 +445,7 @@ public sealed class CatalogScreen : IScreen
       _ => "Updating the search index...",
     };
     _statusLabel.Text = label == null ? working : label + ": " + working;
-    var inFiles = stage is CatalogService.ScanStage.Reading or CatalogService.ScanStage.Syncing
+    var inFiles = stage is CatalogService.ScanStage.Checking or CatalogService.ScanStage.Updating
         or CatalogService.ScanStage.Adding;
     // Only stages with a known file count and a total above zero show a filling bar; the others
     // show one that keeps moving.

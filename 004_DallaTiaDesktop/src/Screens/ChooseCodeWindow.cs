@@ -33,7 +33,7 @@ public static class ChooseCodeWindow
             + "Choose one that suits you, such as the name of your show, or have a random one made.\n\n" +
             "The old code stops working straight away, including any QR codes you've printed or put up: you'll need to "
             + "print new ones. Choose it once and keep it. If you use DallaTia on two computers with the same licence, "
-            + "they share one code.", muted: false));
+            + "they share one code.", quiet: false));
         panel.Children.Add(CodeRow(code));
         panel.Children.Add(new TextBlock
         {

@@ -690,6 +690,9 @@ public sealed class QuickActionsScreen : IScreen
                 }
             }
         }
+
+        // The time left counts down only while a sound plays.
+        _effectsTimer.IsEnabled = _effects.Playing is not null;
     }
 
     /// <summary>

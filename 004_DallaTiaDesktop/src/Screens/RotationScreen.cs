@@ -824,7 +824,7 @@ public sealed partial class RotationScreen : IScreen
         var message = performer.IsQueue
             ? (count == 1 ? "Take the 1 song" : $"Take all {count:N0} songs") + " out of the queue?\n\nSaved singers keep their history. This can't be undone."
             : (count == 1 ? "Remove the 1 song" : $"Remove all {count:N0} songs") + $" from {performer.SingerName}'s list?\n\n{performer.SingerName} stays in the rotation. This can't be undone.";
-        if (!await Dialogs.AskAsync(_view, message, performer.IsQueue ? "Clear Queue" : "Clear Songs", destructive: true)) return;
+        if (!await Dialogs.AskAsync(_view, message, performer.IsQueue ? "Clear Queue" : "Clear Songs", defaultNo: true)) return;
         await _rotation.ClearListAsync(performer.Id);
         await LoadRotationAsync(selectPerformerId: performer.Id);
     }
@@ -864,7 +864,7 @@ public sealed partial class RotationScreen : IScreen
         if (existing is { SongCount: > 0 } && !await Dialogs.AskAsync(_view,
             "Replace the " + (existing.SongCount == 1 ? "1 song" : $"{existing.SongCount:N0} songs") + $" in the {existing.Name} set list " +
             "with the queue's " + (songs.Count == 1 ? "1 song" : $"{songs.Count:N0} songs") + "?\n\nThis can't be undone.",
-            "Save Queue as Set List", destructive: true)) return;
+            "Save Queue as Set List", defaultNo: true)) return;
         // An existing set list is saved under its stored name, so a name typed in another case
         // doesn't rename it.
         var (_, count) = await _singerService.SaveSetListAsync(existing?.Name ?? name, songs);
@@ -882,7 +882,7 @@ public sealed partial class RotationScreen : IScreen
         var message = (singers == 1 ? "Remove the 1 singer" : $"Remove all {singers:N0} singers") +
             (songs == 0 ? "" : songs == 1 ? " and their 1 song" : $" and their {songs:N0} songs") +
             " from the rotation?\n\nSaved singers keep their history on the Singers & Sets screen. This can't be undone.";
-        if (!await Dialogs.AskAsync(_view, message, "Clear Rotation", destructive: true)) return;
+        if (!await Dialogs.AskAsync(_view, message, "Clear Rotation", defaultNo: true)) return;
         await _rotation.ClearAsync();
         await LoadRotationAsync();
     }
@@ -1020,8 +1020,8 @@ public sealed partial class RotationScreen : IScreen
 
     private async Task RenamePerformerAsync()
     {
-        if (SelectedPerformer is not { SingerId: not null } performer) return;
-        var name = await NameWindow.AskAsync(_view, "Rename the Singer", "&Name:", performer.SingerName);
+        if (!CanRename || SelectedPerformer is not { } performer) return;
+        var name = await RenameSingerWindow.AskAsync(_view, performer.SingerName, saved: performer.SingerId is not null);
         if (name is null || name == performer.SingerName) return;
         var result = await _rotation.RenamePerformerAsync(performer.Id, name);
         switch (result)
@@ -1072,7 +1072,7 @@ public sealed partial class RotationScreen : IScreen
         var songCount = performer.Songs.Count;
         var message = songCount == 0 ? "Remove " + performer.SingerName + " from the rotation?"
             : $"Remove {performer.SingerName} and their {songCount} song(s) from the rotation?";
-        if (!await Dialogs.AskAsync(_view, message, "Remove Performer", destructive: false)) return;
+        if (!await Dialogs.AskAsync(_view, message, "Remove Performer", defaultNo: false)) return;
         var index = _performers.FindIndex(p => p.Id == performer.Id);
         await _rotation.RemovePerformerAsync(performer.Id);
         // Selecting by index after the removal selects the singer who took the removed one's

@@ -18,7 +18,7 @@ namespace DallaTia.Desktop.Screens;
 public static class SavedSingerChoiceWindow
 {
     // Save one song: ask which singer or set list, and at what key, then save it there. Returns the message for the reader, or null when they backed out.
-    public static async Task<string> SaveSongAsync(Control owner, CatalogSong song, SingerService singers,
+    public static async Task<string?> SaveSongAsync(Control owner, CatalogSong song, SingerService singers,
         AppEvents events, int keyChange = 0, int? exceptId = null)
     {
         // Singers and set lists at tonight's venue come first; OrderByDescending is stable, so
@@ -103,12 +103,12 @@ public static class SavedSingerChoiceWindow
 
         // A grid, not a stack, lines the key slider up under "Find a singer or set list" - a slider carries no text of its own, so it lined up with the control above its label
         var findRow = new Grid { ColumnDefinitions = new("Auto,*"), ColumnSpacing = 8 };
-        findRow.Put(new TextBlock { Text = "Find a singer or set list", VerticalAlignment = VerticalAlignment.Center }, 0, 0);
-        findRow.Put(find, 0, 1);
+        Look.Put(findRow, new TextBlock { Text = "Find a singer or set list", VerticalAlignment = VerticalAlignment.Center }, 0, 0);
+        Look.Put(findRow, find, 0, 1);
         var keyRow = new Grid { ColumnDefinitions = new("Auto,*,Auto"), ColumnSpacing = 8, IsVisible = keyChange is not null };
-        keyRow.Put(new TextBlock { Text = "Key", VerticalAlignment = VerticalAlignment.Center }, 0, 0);
-        keyRow.Put(key, 0, 1);
-        keyRow.Put(keyValue, 0, 2);
+        Look.Put(keyRow, new TextBlock { Text = "Key", VerticalAlignment = VerticalAlignment.Center }, 0, 0);
+        Look.Put(keyRow, key, 0, 1);
+        Look.Put(keyRow, keyValue, 0, 2);
         var body = new StackPanel { Spacing = 8, MinWidth = 420, Children =
         {
             new TextBlock { Text = heading, TextWrapping = TextWrapping.Wrap, MaxWidth = 600 },
@@ -132,7 +132,7 @@ public static class SavedSingerChoiceWindow
     }
 
     // Save several songs, each at its own key, to one singer or set list. A single song goes through SaveSongAsync, so its key can still be changed.
-    public static async Task<string> SaveSongsAsync(Control owner, IReadOnlyList<(CatalogSong Song, int KeyChange)> songs, SingerService singers,
+    public static async Task<string?> SaveSongsAsync(Control owner, IReadOnlyList<(CatalogSong Song, int KeyChange)> songs, SingerService singers,
         AppEvents events, int? exceptId = null)
     {
         // A single song is sent on before the null and empty checks so that its key row still

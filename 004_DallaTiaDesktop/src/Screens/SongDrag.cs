@@ -7,9 +7,6 @@ namespace DallaTia.Desktop.Screens;
 /// </summary>
 public sealed class SongDrag
 {
-    /// <summary>
-    /// Starts unset through the null-forgiving default, so whoever creates a drag must assign Song
-    /// before it is read.
-    /// </summary>
-    public CatalogSong Song { get; set; } = default!;
+    /// <summary>The song being dragged; null while none is.</summary>
+    public CatalogSong? Song { get; set; }
 }

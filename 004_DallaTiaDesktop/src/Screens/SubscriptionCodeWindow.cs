@@ -36,7 +36,7 @@ public static class SubscriptionCodeWindow
         var panel = new StackPanel { Spacing = 6, Width = 440 };
         panel.Children.Add(RequestSingerWindow.Text("Song requests are part of Karaoke Songbook, which is a subscription. "
             + "When you subscribe you're emailed a code: enter it here. It works on all your computers, so enter it on "
-            + "each one you use.", muted: false));
+            + "each one you use.", quiet: false));
         panel.Children.Add(standing);
         panel.Children.Add(CodeRow(code));
         panel.Children.Add(new TextBlock

@@ -56,8 +56,8 @@ public sealed class VenuesPanel : Grid
         _remove.Click += async (_, _) => await RemoveAsync();
         UpdateButtons();
 
-        // A venue change made elsewhere refreshes the list while it is shown.
-        events.VenuesChanged += async (_, _) => { if (_showing) await ShowVenuesAsync(); };
+        // A venue change refreshes the list while it is shown, keeping the selected venue.
+        events.VenuesChanged += async (_, _) => { if (_showing) await ShowVenuesAsync(Selected?.Id); };
         // On attach, the panel tries to keep the venue that was selected before it was detached.
         AttachedToVisualTree += async (_, _) => { _showing = true; await ShowVenuesAsync(Selected?.Id); };
         DetachedFromVisualTree += (_, _) => _showing = false;
@@ -94,8 +94,7 @@ public sealed class VenuesPanel : Grid
         if (name == null) return;
         int id = await _venues.AddAsync(name);
         await ShowVenuesAsync(id);
-        // The event is raised after this panel has refreshed. The panel's own handler then reloads
-        // the list once more without an id, which selects the first venue.
+        // The event is raised after this panel has refreshed, so its own reload keeps the new venue.
         _events.RaiseVenuesChanged();
     }
 
