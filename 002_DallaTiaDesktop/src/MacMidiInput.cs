@@ -183,7 +183,7 @@ public sealed class MacMidiInput : IMidiInput, IDisposable
 
             // A status byte where the second data byte should be drops this message; the loop then
             // reads that byte as the new status.
-            if (data2 >= 128) continue;
+            if (data2 >= 128) { position--; continue; }
             MessageReceived?.Invoke(this, new MidiMessage(status, data1, data2));
         }
     }

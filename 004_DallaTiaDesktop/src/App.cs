@@ -143,11 +143,27 @@ public sealed class App(
         await Task.Run(() =>
         {
             using var db = database.CreateDbContext();
+            // A database a newer build has opened is left untouched.
+            if (DatabaseUpgrade.IsNewerThanApp(db))
+                throw new InvalidOperationException("The database was last opened by a newer version of DallaTia. Please use that version.");
             // The message changes only when migrations are actually pending; Migrate still runs
             // either way, and does nothing when none are pending.
-            if (db.Database.GetPendingMigrations().Any())
+            var pending = db.Database.GetPendingMigrations().Any();
+            if (pending)
                 Dispatcher.UIThread.Post(() => splash.ShowStatus("Updating the database..."));
-            db.Database.Migrate();
+            // A database that holds data is backed up first, and put back if migrating fails.
+            var backup = DatabaseUpgrade.NeedsBackupBeforeUpgrade(db) ? DatabaseUpgrade.Backup(db) : null;
+            try
+            {
+                db.Database.Migrate();
+            }
+            catch when (backup is not null)
+            {
+                DatabaseUpgrade.Restore(db, backup);
+                throw;
+            }
+
+            if (pending) DatabaseUpgrade.Upgraded(db);
         });
 
         splash.ShowStatus("Loading the sound engine...");

@@ -151,6 +151,10 @@ public static class DesktopApp
         builder.Services.AddSingleton<SongSearchPanel>();
         // Transient means each resolve builds a new window.
         builder.Services.AddTransient<MainWindow>();
+        // App takes the windows as factories, so each is built only when startup reaches it.
+        builder.Services.AddSingleton<Func<MainWindow>>(services => services.GetRequiredService<MainWindow>);
+        builder.Services.AddSingleton<Func<LyricsWindow>>(services => services.GetRequiredService<LyricsWindow>);
+        builder.Services.AddSingleton<App>();
 
         // Nothing more may be registered after Build. Everything, including the platform
         // callback's services, has to be added above.
@@ -163,7 +167,9 @@ public static class DesktopApp
 
             // StartWithClassicDesktopLifetime blocks until the last window closes, so everything
             // after it runs only at shutdown.
-            AppBuilder.Configure<App>(() => new App(host))
+            // Avalonia makes the App once its UI thread is set up, so the engine's timers, which
+            // the App's services make, have a dispatcher to run on.
+            AppBuilder.Configure(host.Services.GetRequiredService<App>)
                 .UsePlatformDetect()
                 .StartWithClassicDesktopLifetime(args, null);
         }
