@@ -1602,7 +1602,7 @@ public sealed partial class RotationScreen : IScreen
     /// silence or stretch of filler music, then carries on.</summary>
     private async void TakeBreak(Performer performer, Break kind, int? lengthMs, Func<string?> nextSong, Action then)
     {
-        var filler = kind == Break.Music && !_settings.Settings.HideMusic;
+        var filler = kind == Break.Filler && !_settings.Settings.HideMusic;
         // A pause, or filler music with no length, doesn't count down: it stores the continuation
         // in _resume and waits for Play to call it.
         if (WaitsForPlay(kind, lengthMs))
@@ -1675,7 +1675,7 @@ public sealed partial class RotationScreen : IScreen
     private Break BreakBefore(PerformerSong song) => SkipsBreaks ? Break.None : song.BreakBefore;
 
     private static bool WaitsForPlay(Break kind, int? lengthMs) =>
-        kind == Break.Pause || kind == Break.Music && lengthMs is null;
+        kind == Break.Pause || kind == Break.Filler && lengthMs is null;
 
     /// <summary>The songs of the list being played, without the one started last.</summary>
     private List<PerformerSong> RunItems() =>
