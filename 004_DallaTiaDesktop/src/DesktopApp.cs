@@ -49,7 +49,34 @@ public static class DesktopApp
     {
         AppIdentity.Use(AppIdentity.DallaTiaDesktop);
         ErrorLog.Install();
+        var host = Build<TEngine, TMachine, TUpdates>(args, platform);
 
+        try
+        {
+            // On the desktop, music titles always come from the tags:
+            host.Services.GetRequiredService<UserSettingsStore>().Settings.MusicTitlesFromTags = true;
+
+            // StartWithClassicDesktopLifetime blocks until the last window closes, so everything
+            // after it runs only at shutdown.
+            // Avalonia makes the App once its UI thread is set up, so the engine's timers, which
+            // the App's services make, have a dispatcher to run on.
+            AppBuilder.Configure(host.Services.GetRequiredService<App>)
+                .UsePlatformDetect()
+                .StartWithClassicDesktopLifetime(args, null);
+        }
+        finally
+        {
+            // Disposing the host tears down the singletons, including the sound engine. Being in
+            // finally, this also runs when startup throws.
+            host.Dispose();
+        }
+    }
+
+    /// <summary>The program's services, as Run starts them.</summary>
+    public static IHost Build<TEngine, TMachine, TUpdates>(string[] args, Action<IServiceCollection>? platform = null)
+        where TEngine : class, IDesktopEngine where TMachine : class, IMachineIdentity
+        where TUpdates : class, IAppUpdates
+    {
         // The content root is the app's own folder rather than the working directory, so
         // configuration files beside the executable are found however the app is launched.
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
@@ -158,26 +185,6 @@ public static class DesktopApp
 
         // Nothing more may be registered after Build. Everything, including the platform
         // callback's services, has to be added above.
-        var host = builder.Build();
-
-        try
-        {
-            // On the desktop, music titles always come from the tags:
-            host.Services.GetRequiredService<UserSettingsStore>().Settings.MusicTitlesFromTags = true;
-
-            // StartWithClassicDesktopLifetime blocks until the last window closes, so everything
-            // after it runs only at shutdown.
-            // Avalonia makes the App once its UI thread is set up, so the engine's timers, which
-            // the App's services make, have a dispatcher to run on.
-            AppBuilder.Configure(host.Services.GetRequiredService<App>)
-                .UsePlatformDetect()
-                .StartWithClassicDesktopLifetime(args, null);
-        }
-        finally
-        {
-            // Disposing the host tears down the singletons, including the sound engine. Being in
-            // finally, this also runs when startup throws.
-            host.Dispose();
-        }
+        return builder.Build();
     }
 }
