@@ -1,7 +1,10 @@
+using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Themes.Fluent;
 
 // One Avalonia for the whole test assembly, since Avalonia is set up once per process.
 [assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
+[assembly: AvaloniaTestApplication(typeof(DallaTia.Tests.Ui))]
 
 namespace DallaTia.Tests;
 
@@ -10,6 +13,15 @@ namespace DallaTia.Tests;
 public static class Ui
 {
     private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(Ui).Assembly);
+
+    // Drawn by Skia, so a window's rendered frame can be read back; themed as the program is, so windows show their content.
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<Themed>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    private sealed class Themed : Application
+    {
+        public override void Initialize() => Styles.Add(new FluentTheme());
+    }
 
     public static Task Run(Action action) => Session.Dispatch(action, CancellationToken.None);
 

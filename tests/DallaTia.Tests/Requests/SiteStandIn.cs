@@ -12,9 +12,12 @@ public sealed class SiteStandIn : IAsyncLifetime
 
     public Uri Url { get; private set; } = null!;
 
+    /// <summary>Where the site serves updates/{name} from.</summary>
+    public string UpdatesFolder => Directory.CreateDirectory(Path.Combine(_temp, "updates")).FullName;
+
     public async Task InitializeAsync()
     {
-        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Site.dll"), "--urls", "http://127.0.0.1:0"])
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Site.dll"), "--urls", "http://127.0.0.1:0", "--UpdatesFolder", UpdatesFolder])
         {
             RedirectStandardOutput = true,
             Environment = { ["TMPDIR"] = _temp },
