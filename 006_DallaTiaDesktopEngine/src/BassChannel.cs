@@ -62,7 +62,10 @@ public sealed class BassChannel : ISoundChannel
             // An end-marked play runs to its end and no further; a song that
             // was never marked (_endMs stays -1) runs on as before
             if (_endMs > 0 && PositionMs >= _endMs)
+            {
+                Pause();
                 Finish();
+            }
         };
     }
 

@@ -577,10 +577,10 @@ public sealed partial class FillerScreen : IScreen {
         // else, and an empty list is only mentioned when nothing is playing or paused.
         _status.Text = message ?? (_player.Available, _player.Status, _player.Current) switch {
             (false, _, _) => "The sound system isn't running, so filler music can't be played",
-            (_, MusicStatus.Playing, not null) => "",
-            (_, MusicStatus.Paused, { } paused) => "Paused while the karaoke song plays - " + paused.Title
+            (_, MusicStatus.On, not null) => "",
+            (_, MusicStatus.Ending, { } paused) => "Paused while the karaoke song plays - " + paused.Title
                 + " will carry on afterwards",
-            (_, MusicStatus.Paused, _) => "Waiting for the karaoke song to finish",
+            (_, MusicStatus.Ending, _) => "Waiting for the karaoke song to finish",
             _ when _list.Count == 0 => "Add some filler music, then turn it on with the filler button above to have it play between songs",
             _ => "The filler music is off - turn it on with the filler button above, or double-click a track",
         };
@@ -620,8 +620,8 @@ public sealed partial class FillerScreen : IScreen {
     /// The track that's playing, with its time left, or that playback is paused on, with no tick.
     private void ShowNowPlaying() {
         _nowPlaying.Text = (_player.Status, _player.Current) switch {
-            (MusicStatus.Playing, { } playing) => "♪  Now playing: " + playing.Title + TimeLeft(),
-            (MusicStatus.Paused, { } paused) => "Paused for karaoke: " + paused.Title,
+            (MusicStatus.On, { } playing) => "♪  Now playing: " + playing.Title + TimeLeft(),
+            (MusicStatus.Ending, { } paused) => "Paused for karaoke: " + paused.Title,
             _ => "No filler music playing",
         };
     }
