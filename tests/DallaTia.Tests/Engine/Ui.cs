@@ -20,7 +20,13 @@ public static class Ui
 
     private sealed class Themed : Application
     {
-        public override void Initialize() => Styles.Add(new FluentTheme());
+        // The program's App adds the grids' own theme beside the Fluent one.
+        public override void Initialize()
+        {
+            Styles.Add(new FluentTheme());
+            Styles.Add(new Avalonia.Markup.Xaml.Styling.StyleInclude(new Uri("avares://DallaTia.Tests/"))
+                { Source = new Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml") });
+        }
     }
 
     public static Task Run(Action action) => Session.Dispatch(action, CancellationToken.None);

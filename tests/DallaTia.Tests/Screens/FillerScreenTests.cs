@@ -7,7 +7,6 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using DallaTia.Desktop.Engine;
@@ -74,10 +73,7 @@ static class Shown
     {
         rig.Get<IDesktopEngine>().Initialize();
         var screen = rig.Get<IEnumerable<IScreen>>().OfType<T>().Single();
-        // The tables' theme, as the program's App adds it, before the screen meets its styles.
-        var window = new Window { Width = 1200, Height = 800 };
-        window.Styles.Add(new StyleInclude(new Uri("avares://DallaTia.Tests/")) { Source = new Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml") });
-        window.Content = screen.View;
+        var window = new Window { Width = 1200, Height = 800, Content = screen.View };
         window.Show();
         return (screen, window);
     }

@@ -5,7 +5,6 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DallaTia.Desktop.Engine;
@@ -30,10 +29,7 @@ public sealed class OnScreen
 
     public OnScreen(Control view)
     {
-        // The grids' own theme, which the program's App adds beside the Fluent one, goes in first.
-        Window = new Window { Width = 1400, Height = 900 };
-        Window.Styles.Add(new StyleInclude(new Uri("avares://DallaTia.Tests/")) { Source = new Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml") });
-        Window.Content = view;
+        Window = new Window { Width = 1400, Height = 900, Content = view };
         Window.Show();
     }
 
