@@ -48,8 +48,11 @@ public static class RequestSingerWindow
     }
 
     /// <summary>A wrapped line of body text.</summary>
-    internal static TextBlock Text(string text, bool quiet = false) => new()
+    internal static TextBlock Text(string text, bool quiet = false)
     {
-        Text = text, MaxWidth = 420, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Foreground = quiet ? Avalonia.Media.Brushes.Gray : null
-    };
+        var block = new TextBlock { Text = text, MaxWidth = 420, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        // Only quiet text gets a colour of its own; a local null brush would hide the theme's.
+        if (quiet) block.Foreground = Avalonia.Media.Brushes.Gray;
+        return block;
+    }
 }

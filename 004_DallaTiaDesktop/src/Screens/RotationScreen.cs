@@ -134,8 +134,10 @@ public sealed partial class RotationScreen : IScreen
         WatchKeys();
 
         // Selection changes made while the grids are being refilled are ignored through _filling,
-        // so a reload doesn't reset the song selection.
-        _singers.SelectionChanged += (_, _) => { if (!_filling) OnPerformerChosen(0); };
+        // so a reload doesn't reset the song selection. The singers grid reports a refill's
+        // selection only at its next layout, after _filling is cleared, so a performer whose songs
+        // are already shown is ignored too.
+        _singers.SelectionChanged += (_, _) => { if (!_filling && SelectedPerformer?.Id != _songFilterPerformerId) OnPerformerChosen(0); };
         _songs.SelectionChanged += (_, _) => { if (!_filling) UpdateButtons(); };
         _singers.DoubleTapped += (_, e) =>
         {

@@ -134,20 +134,28 @@ public sealed class RotationScreenTests
             await screen.AddSongAsync(Song(rig, "First"));
             await screen.AddSongAsync(Song(rig, "Second"));
 
-            songs.SelectedIndex = 1;
-            Click(on.Find<Button>("Move song up"));
+            // The moved song stays selected through the reload and the layout pass after it (which a
+            // headless window only gets when asked), and so does a song whose key changes.
+            songs.SelectedIndex = 0;
+            Click(on.Find<Button>("Move song down"));
             Assert.True(await ProgramRig.Until(() => Titles(songs) == "Second First"));
-            Click(on.Find<Button>("Key +"));
-            Assert.True(await ProgramRig.Until(() => Songs(songs)[0].Key == "+1"));
+            foreach (var key in new[] { "+1", "+2" })
+            {
+                on.Window.UpdateLayout();
+                Click(on.Find<Button>("Key +"));
+                Assert.True(await ProgramRig.Until(() => Songs(songs)[1].Key == key));
+            }
+            on.Window.UpdateLayout();
+            Assert.Equal(("", 1), (Songs(songs)[0].Key, songs.SelectedIndex));
 
-            // Ann's first song plays: next up moves on to Bob, and once it's sung it's in her history.
+            // Ann's selected song plays: next up moves on to Bob, and once it's sung it's in her history.
             screen.PlaySelected();
             Assert.True(await ProgramRig.Until(() => Singers(singers).Find(r => r.NextUp != "")?.Singer == "Bob"));
             Assert.True(await ProgramRig.Until(() => Singers(singers)[0].Performer.Songs.Count == 1));
             await using (var db = rig.Scratch.CreateDbContext())
             {
                 var sung = await db.SingerHistory.SingleAsync(h => h.SungAt != null);
-                Assert.Equal(("Second", 1), (sung.SongName, sung.KeyChange));
+                Assert.Equal(("First", 2), (sung.SongName, sung.KeyChange));
             }
 
             Click(on.Find<Button>("Clear Rotation"));
