@@ -261,8 +261,8 @@ private double _endMs;
         Func<int> fillerDevice = () => this._fillerDevice;
         this._decks[0] = new BassChannel(karaokeDevice, this.OnSongFinished, opened: null);
         this._decks[1] = new BassChannel(karaokeDevice, this.OnSongFinished, opened: null);
-        this._music = new BassChannel(fillerDevice, this.OnSoundFinished, opened: null);
-        this._secondMusic = new BassChannel(fillerDevice, this.OnSoundFinished, opened: null);
+        this._music = new BassChannel(fillerDevice, this.OnSoundFinished, opened: music => music.ApplyEqualizer(this._settings.Settings));
+        this._secondMusic = new BassChannel(fillerDevice, this.OnSoundFinished, opened: music => music.ApplyEqualizer(this._settings.Settings));
         this._effects = new BassChannel(
             karaokeDevice, this.OnSoundFinished, opened: effect => effect.ApplyEqualizer(this._settings.Settings));
 

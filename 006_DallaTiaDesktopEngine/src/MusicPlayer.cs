@@ -128,11 +128,14 @@ public sealed class MusicPlayer
         return Task.CompletedTask;
     }
 
-    /// <summary>The track after the current one, the first after the last.</summary>
+    /// <summary>The track after the current one, the first after the last. One that can't be played is
+    /// passed over as at a track's end, and still thrown, so the host is told of it.</summary>
     public async Task NextAsync()
     {
         var tracks = await _library.GetTracksAsync();
-        if (tracks.Count > 0) Start(tracks[(tracks.FindIndex(t => t.Id == Current?.Id) + 1) % tracks.Count]);
+        if (tracks.Count == 0) return;
+        try { Start(tracks[(tracks.FindIndex(t => t.Id == Current?.Id) + 1) % tracks.Count]); }
+        catch (InvalidOperationException) { MoveOn(2); throw; }
     }
 
     /// <summary>Moves the track to this long before its end.</summary>

@@ -47,6 +47,36 @@ public sealed class MusicTests
     }
 
     [Fact]
+    public async Task Each_filler_track_opens_through_the_equalizer_and_skip_passes_a_track_that_cant_play()
+    {
+        await using var rig = await StartAsync(settings =>
+        {
+            settings.EqualizerOn = true;
+            settings.EqualizerGains = [.. WinampEqualizerPresets.All["EQU_PRESET_WINAMP_ROCK"]];
+        });
+        // Longer than the test waits, so only a skip moves on from it.
+        var first = Tone.Wav(rig.File("first.wav"), before: 0, tone: 20, after: 0);
+        var broken = rig.File("Bad File.mp3");
+        File.WriteAllText(broken, "not a sound");
+        var third = Tone.Wav(rig.File("third.wav"), before: 0, tone: 8, after: 0);
+        await rig.Library.AddAsync([first, broken, third]);
+        await Ui.Await(async () =>
+        {
+            rig.Music.TurnOn();
+            Assert.True(await Until(() => rig.Music.Current?.FilePath == first && rig.Music.IsSounding));
+            // The equalizer's headroom is on the track from the start, so applying the settings again
+            // changes nothing.
+            var opened = rig.Engine.ReadOutputLevels().Left;
+            rig.Settings.Save();
+            Assert.Equal(opened, rig.Engine.ReadOutputLevels().Left, 0.02);
+
+            var refused = await Assert.ThrowsAsync<InvalidOperationException>(rig.Music.NextAsync);
+            Assert.StartsWith("Bad File.mp3 can't be played", refused.Message);
+            Assert.True(await Until(() => rig.Music.Current?.FilePath == third && rig.Music.IsSounding));
+        });
+    }
+
+    [Fact]
     public async Task A_sound_effect_plays_its_part_and_stops_and_a_file_that_cant_play_is_refused()
     {
         await using var rig = await StartAsync();
