@@ -44,6 +44,8 @@ api.MapPost("sessions", (HttpContext c) =>
     var kj = HostOf(c);
     lock (gate)
     {
+        // A host's lasting code, drawn at its first session, keeps its QR the same from night to night.
+        kj.KjCode ??= Draw();
         // A host has one open session, so its own code reaches exactly one; starting again ends the last.
         var session = kj.Open = new Session(Draw(), kj);
         sessions[session.Code] = session;
@@ -99,8 +101,8 @@ api.MapPost("kj/code", (HttpContext c) =>
 api.MapPut("kj/code", (HttpContext c, CodeBody body) =>
 {
     var code = body.Code?.Trim().ToUpperInvariant();
-    if (code is not { Length: >= 4 and <= 12 } || !code.All(char.IsAsciiLetterOrDigit))
-        return Results.Problem("A code is 4 to 12 letters or digits.", statusCode: 400);
+    if (code is not { Length: >= 4 and <= 20 } || !code.All(char.IsAsciiLetterOrDigit))
+        return Results.Problem("A code is 4 to 20 letters or digits.", statusCode: 400);
     lock (gate)
     {
         var kj = HostOf(c);

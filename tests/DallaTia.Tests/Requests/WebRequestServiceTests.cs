@@ -46,8 +46,11 @@ public sealed class WebRequestServiceTests(SiteStandIn site) : IClassFixture<Sit
         Assert.Null(requests.Session);
         Assert.Equal(HttpStatusCode.NotFound, await PhoneAsync(session, "Dancing Queen"));
 
-        // The site still holds this catalog's list, so the next night doesn't send it again.
-        Assert.False((await requests.StartSessionAsync()).SongListSent);
+        // The site still holds this catalog's list, so the next night doesn't send it again, and the
+        // host's lasting code keeps the QR the same.
+        var again = await requests.StartSessionAsync();
+        Assert.False(again.SongListSent);
+        Assert.Equal(session.KjCode!, again.Session.SingerCode);
     }
 
     [Fact]
@@ -76,11 +79,11 @@ public sealed class WebRequestServiceTests(SiteStandIn site) : IClassFixture<Sit
         var (requests, _) = await HostAsync();
         await requests.StartSessionAsync();
 
-        Assert.Equal(ChooseCodeResult.Ok, await requests.ChooseCodeAsync("annsbar"));
+        Assert.Equal(ChooseCodeResult.Ok, await requests.ChooseCodeAsync("annsbarfridaynights"));
         Assert.Equal(ChooseCodeResult.Taken, await requests.ChooseCodeAsync("others"));
         Assert.Equal(ChooseCodeResult.Invalid, await requests.ChooseCodeAsync("no!"));
         var session = requests.Session!;
-        Assert.Equal("ANNSBAR", session.SingerCode);
+        Assert.Equal("ANNSBARFRIDAYNIGHTS", session.SingerCode);
         Assert.Equal(HttpStatusCode.Created, await PhoneAsync(session, "Dancing Queen"));
 
         Assert.Equal(EnterCodeResult.Unknown, await requests.EnterSubscriptionCodeAsync("ab cd-ef"));

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using DallaTia.Catalog;
 using DallaTia.Desktop.Screens;
@@ -115,6 +116,25 @@ public sealed class RequestsScreenTests(SiteStandIn site) : IClassFixture<SiteSt
             Assert.Equal(HttpStatusCode.Created, await PhoneAsync(rig, "Jo", "Mamma Mia", "phone-2"));
             Click(on.Find<Button>("Refresh"));
             Assert.True(await ProgramRig.Until(() => Rows<RequestRow>(grid).Any(r => r.MatchText == "Jonathan (phone)")));
+            on.Window.Close();
+        });
+    }
+
+    [Fact]
+    public async Task The_host_changes_the_lasting_QR_code_from_the_screen()
+    {
+        using var rig = await HostAsync();
+        await Ui.Await(async () =>
+        {
+            var (on, _) = await TakeAsync(rig);
+            var change = on.Find<Button>("Change QR Code...");
+            Assert.True(await ProgramRig.Until(() => change.IsVisible));
+            Click(change);
+            // The opening text keeps the theme's colour, so it's drawn.
+            var opening = (await on.DialogAsync()).GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text?.StartsWith("This code is in your QR code") == true);
+            Assert.NotNull(opening.Foreground);
+            await on.AnswerAsync("Use This Code", "annsbarfridaynights");
+            Assert.True(await ProgramRig.Until(() => on.Says("New QR code: singers now use the code ANNSBARFRIDAYNIGHTS")));
             on.Window.Close();
         });
     }
