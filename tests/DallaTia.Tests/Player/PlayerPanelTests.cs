@@ -93,7 +93,8 @@ public sealed class PlayerPanelTests
     public async Task The_pedal_learns_a_switch_past_a_turning_knob_and_the_switch_then_stops_the_song()
     {
         await using var rig = await StartAsync();
-        var song = Song(Tone.Wav(rig.File("song.wav"), before: 0, tone: 6, after: 0));
+        // Longer than the test waits, so only the pedal stops it.
+        var song = Song(Tone.Wav(rig.File("song.wav"), before: 0, tone: 20, after: 0));
         await Ui.Await(async () =>
         {
             // A knob turning sends a stream of control changes, and goes on while the pedal learns.
@@ -109,8 +110,8 @@ public sealed class PlayerPanelTests
             rig.Settings.Settings.PedalAssignments.Add(new PedalAssignment(PedalAction.Stop, learned!));
             Assert.True(await rig.Panel.PlayAsync(song));
             rig.Midi.Send(0x91, 64, 100);
-            await Task.Delay(200);
-            Assert.Equal(PlaybackState.Stopped, rig.Engine.State);
+            // The press comes through the dispatcher, and the stop may fade out first.
+            Assert.True(await Until(() => rig.Engine.State == PlaybackState.Stopped));
         });
     }
 

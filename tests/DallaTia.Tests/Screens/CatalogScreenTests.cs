@@ -56,7 +56,8 @@ public class CatalogScreenTests
                 Picker.Choose(folder);
                 await Shown.Click(screen.View, "Add Folder...");
                 // Done once the screen has shown the folders again, the new one selected.
-                Assert.True(await ProgramRig.Until(() => Shown.Says(screen.View, $"Added {folder}") && Shown.Button(screen.View, "Add Folder...").IsEnabled));
+                Assert.True(await ProgramRig.Until(() => Shown.Says(screen.View, $"Added {folder}") && Shown.Button(screen.View, "Add Folder...").IsEnabled
+                    && screen.View.GetLogicalDescendants().OfType<DataGrid>().Any(grid => (grid.SelectedItem as CatalogScreen.FolderRow)?.Path == folder)));
             }
             var format = screen.View.GetLogicalDescendants().OfType<ComboBox>().Single();
             format.SelectedItem = format.Items.Single(item => item!.ToString() == "Title - Artist");
