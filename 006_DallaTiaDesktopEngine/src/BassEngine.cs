@@ -259,12 +259,13 @@ private double _endMs;
         // moves newly loaded songs to the new output without building new channels.
         Func<int> karaokeDevice = () => this._karaokeDevice;
         Func<int> fillerDevice = () => this._fillerDevice;
+        // Filler tracks and sound effects get the equalizer as each file opens, as songs do when they load.
+        Action<BassChannel> equalize = channel => channel.ApplyEqualizer(this._settings.Settings);
         this._decks[0] = new BassChannel(karaokeDevice, this.OnSongFinished, opened: null);
         this._decks[1] = new BassChannel(karaokeDevice, this.OnSongFinished, opened: null);
-        this._music = new BassChannel(fillerDevice, this.OnSoundFinished, opened: music => music.ApplyEqualizer(this._settings.Settings));
-        this._secondMusic = new BassChannel(fillerDevice, this.OnSoundFinished, opened: music => music.ApplyEqualizer(this._settings.Settings));
-        this._effects = new BassChannel(
-            karaokeDevice, this.OnSoundFinished, opened: effect => effect.ApplyEqualizer(this._settings.Settings));
+        this._music = new BassChannel(fillerDevice, this.OnSoundFinished, opened: equalize);
+        this._secondMusic = new BassChannel(fillerDevice, this.OnSoundFinished, opened: equalize);
+        this._effects = new BassChannel(karaokeDevice, this.OnSoundFinished, opened: equalize);
 
         // Both handlers are attached only here, behind the IsInitialized check, so each timer gets
         // exactly one handler.
