@@ -94,8 +94,9 @@ public sealed class FontScaler
     public FontScaler(UserSettingsStore settings)
     {
         _settings = settings;
-        // Set before any window loads, so the first controls are sized at the saved font.
-        CurrentScale = Scale;
+        // Set before any window loads, so the first controls are sized at the saved font; the
+        // first change of font size is compared with it too.
+        CurrentScale = _applied = Scale;
         // Settings may change off the UI thread, so the rescale is posted to it.
         _settings.Changed += (_, _) => Dispatcher.UIThread.Post(ApplyIfChanged);
         // Every control that loads later is scaled once on arrival; open windows are rescaled by

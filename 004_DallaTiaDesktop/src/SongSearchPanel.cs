@@ -615,10 +615,10 @@ public sealed partial class SongSearchPanel : UserControl
         {
             if (OperatingSystem.IsMacOS())
                 Process.Start("open",
-                    File.Exists(path) ? ["-R", path] : [folder]);
+                    File.Exists(path) ? ["-R", path] : [folder]).Dispose();
             else if (OperatingSystem.IsWindows())
                 Process.Start("explorer.exe",
-                    File.Exists(path) ? $"/select,\"{path}\"" : $"\"{folder}\"");
+                    File.Exists(path) ? $"/select,\"{path}\"" : $"\"{folder}\"")?.Dispose();
         }
         catch (System.ComponentModel.Win32Exception) { } // no file manager to reveal it
     }

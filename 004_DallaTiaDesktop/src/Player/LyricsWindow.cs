@@ -291,12 +291,12 @@ public sealed class LyricsWindow : Window
       }
       else if (!fullScreen && _filling)
       {
-        // Cleared before restoring, then the saved size and position are put back; the position is
-        // set last.
-        _filling = false;
+        // The saved size and position are put back, the position last; cleared only then, so the
+        // Resized and PositionChanged they raise are not saved as the normal place.
         Width = _place.Width;
         Height = _place.Height;
         Position = new PixelPoint(_place.X, _place.Y);
+        _filling = false;
       }
     }
     else

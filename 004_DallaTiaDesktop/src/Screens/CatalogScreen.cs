@@ -291,12 +291,14 @@ public sealed class CatalogScreen : IScreen
     // error.
     if (!string.Equals(_examplesFolder, folder.Path, StringComparison.OrdinalIgnoreCase))
     {
-      try { _examples = await _catalog.SampleFilesAsync(folder.Path, ExampleCount); }
-      catch (Exception) { _examples = new List<string>(); }
-      _examplesFolder = folder.Path;
-      // The read is awaited, so the user may have picked another folder meanwhile; showing these
+      List<string> examples;
+      try { examples = await _catalog.SampleFilesAsync(folder.Path, ExampleCount); }
+      catch (Exception) { examples = new List<string>(); }
+      // The read is awaited, so the user may have picked another folder meanwhile; keeping these
       // examples then would put one folder's files under another's format.
       if (SelectedFolder != folder) return;   // something was picked while the files were being read
+      _examples = examples;
+      _examplesFolder = folder.Path;
     }
     ShowExamples(folder.Format);
   }
@@ -520,8 +522,8 @@ public sealed class CatalogScreen : IScreen
     var folder = row.Folder;
     // Counts that couldn't be read show as "?" in the grid, and the message then reads "its songs"
     // rather than a number.
-    var count = row.Songs == "?" ? "its" : row.Songs;
-    var message = "Take " + folder.Path + " and its " + count + " songs out of the catalog?\n\n"
+    var count = row.Songs == "?" ? "" : row.Songs + " ";
+    var message = "Take " + folder.Path + " and its " + count + "songs out of the catalog?\n\n"
         + "The song files aren't touched, and songs already on singers' lists or in their history stay there. "
         + "Add the folder again to bring its songs back.";
     if (!await Dialogs.AskAsync(View, message, "Remove Folder", true)) return;

@@ -1516,6 +1516,7 @@ public sealed class SingersScreen : IScreen
             _status.Text = outcome.Chosen == 0
                 ? outcome.JoinedRotation
                     ? singer.Name + " added to the end of the rotation - they haven't sung anything yet"
+                    : _settings.Settings.UsesQueue ? singer.Name + " hasn't sung anything yet, so nothing was added to the queue"
                     : singer.Name + " is already in the rotation, and hasn't sung anything yet"
                 : QueuedMessage(singer, outcome);
         }

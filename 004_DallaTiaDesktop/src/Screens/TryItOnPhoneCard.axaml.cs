@@ -153,8 +153,9 @@ public sealed class TryItOnPhoneCard : Border
         Background = CardBack;
         BorderBrush = Edge;
         // The old dot is forgotten before the rows are replaced, so the pulse tick never dims a
-        // dot that is no longer shown. Only Waiting sets it again.
-        _dot = null;
+        // dot that is no longer shown. Only Waiting sets it, and as an argument it has already run,
+        // so a dot among the new rows is kept.
+        if (_dot?.Parent is not Control waiting || !rows.Contains(waiting)) _dot = null;
         _layout.Children.Clear();
         foreach (var row in rows) _layout.Children.Add(row);
     }

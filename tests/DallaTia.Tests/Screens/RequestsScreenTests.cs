@@ -140,6 +140,20 @@ public sealed class RequestsScreenTests(SiteStandIn site) : IClassFixture<SiteSt
     }
 
     [Fact]
+    public async Task The_try_it_on_your_phone_cards_waiting_dot_blinks()
+    {
+        await Ui.Await(async () =>
+        {
+            var card = new TryItOnPhoneCard();
+            card.ShowWaiting();
+            var dot = card.GetLogicalDescendants().OfType<StackPanel>()
+                .Single(row => row.Children.OfType<TextBlock>().Any(text => text.Text == "Waiting for your first request...")).Children[0];
+            Assert.True(await ProgramRig.Until(() => dot.Opacity < 1, seconds: 5));
+            card.TakeAway();
+        });
+    }
+
+    [Fact]
     public async Task With_no_site_to_reach_starting_says_so_and_takes_no_requests()
     {
         using var rig = new ProgramRig();

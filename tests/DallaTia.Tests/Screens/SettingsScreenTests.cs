@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.LogicalTree;
+using DallaTia.Desktop;
 using DallaTia.Desktop.Screens;
 using DallaTia.Settings;
 using DallaTia.Singers;
@@ -27,6 +28,25 @@ public class SettingsScreenTests(SiteStandIn site) : IClassFixture<SiteStandIn>
 
             Assert.False(Shown.Saved(rig).FadeOutOnStop);
             Assert.True(await ProgramRig.Until(() => !fade.IsEnabled));
+            Shown.Close(rig, window);
+        });
+    }
+
+    [Fact]
+    public async Task A_font_size_chosen_rescales_the_program_even_when_the_first_change_is_back_to_9pt()
+    {
+        using var rig = new ProgramRig();
+        rig.Get<UserSettingsStore>().Settings.FontSize = 12;
+
+        await Ui.Await(async () =>
+        {
+            // Made from the saved font as the program starts, as the program's App is made with it.
+            rig.Get<FontScaler>();
+            var (screen, window) = Shown.Screen<SettingsScreen>(rig);
+            Assert.Equal(12 / 9.0, FontScaler.CurrentScale, 3);
+            screen.View.GetLogicalDescendants().OfType<NumericUpDown>().Single(box => box.Maximum == 28).Value = 9;
+            Assert.Equal(9, Shown.Saved(rig).FontSize);
+            Assert.True(await ProgramRig.Until(() => FontScaler.CurrentScale == 1));
             Shown.Close(rig, window);
         });
     }
