@@ -134,6 +134,10 @@ public sealed class FillerSilence
             // still lets a later Start begin a new pass.
             lock (_lock)
                 _running = false;
+            // A Start that came after the last look at _again found _running still set and only
+            // left the flag, so the pass it asked for begins here.
+            if (_again)
+                Start();
         }
     }
 

@@ -315,9 +315,9 @@ public class MusicLibrary
 
 		int index = tracks.FindIndex(t => t.Id == trackId);
 		// The clamp uses the list before the track is removed, so the largest index is Count - 1
-		// and the track can land last; on an empty list the bounds are 0 and -1, and index is -1
+		// and the track can land last; on an empty list the bounds are 0 and 0, and index is -1
 		// anyway, so the method returns false before the range matters.
-		newIndex = Math.Clamp(newIndex, 0, tracks.Count - 1);
+		newIndex = Math.Clamp(newIndex, 0, Math.Max(0, tracks.Count - 1));
 
 		if (index < 0 || index == newIndex)
 			return false;

@@ -535,7 +535,8 @@ public sealed partial class WebRequestService : IRequestService, IDisposable
                 SongListSent?.Invoke(this, EventArgs.Empty);
             }
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or SubscriptionRequiredException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or SubscriptionRequiredException
+                                       or InvalidOperationException)
         {
             _logger.LogWarning(ex, "Couldn't send the changed song list to the requests site");
         }

@@ -127,7 +127,7 @@ public class UserSettings
     /// </summary>
     [JsonIgnore]
     public bool PlaysVideosThroughBass =>
-        PlaysThroughBass && (UseBassForVideos || !Features.AudioDjStudio);
+        (PlaysThroughBass || UseBassForVideos) && !PlaysInWinamp;
 
     /// <summary>The audio card songs are sent to; empty means the Windows default.</summary>
     public SavedAudioOutput? KaraokeOutput { get; set; }

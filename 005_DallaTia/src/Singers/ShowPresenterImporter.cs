@@ -106,7 +106,7 @@ public class ShowPresenterImporter
         var byDisc = catalog.Where(c => !string.IsNullOrWhiteSpace(c.DiscName)).ToLookup(c => c.DiscName!.Trim(), StringComparer.OrdinalIgnoreCase);
         var bySong = catalog.ToLookup(c => SongKeyText(c.ArtistName, c.SongName), StringComparer.CurrentCultureIgnoreCase);
 
-        int found = 0;
+        var foundPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var notFoundPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         var result = new List<HistoryRow>(rows.Count);
@@ -116,13 +116,13 @@ public class ShowPresenterImporter
             string song = SongKeyText(row.Artist, row.Title);
             var discMatches = row.Disc != null ? byDisc[row.Disc.Trim()].ToList() : new();
             var match = discMatches.FirstOrDefault(c => string.Equals(SongKeyText(c.ArtistName, c.SongName), song, StringComparison.CurrentCultureIgnoreCase))
-                        ?? discMatches.FirstOrDefault()
+                        ?? (discMatches.Count == 1 ? discMatches[0] : null)
                         ?? (row.Title.Length > 0 ? bySong[song].FirstOrDefault() : null);
             if (match == null) { notFoundPaths.Add(row.Path); result.Add(row); continue; }
-            found++;
+            foundPaths.Add(row.Path);
             result.Add(row with {Path = match.FilePath, Disc = match.DiscName ?? row.Disc});
         }
-        return (result, found, notFoundPaths.Count);
+        return (result, foundPaths.Count, notFoundPaths.Count);
     }
 
     private static string SongKeyText(string artist, string title) => artist.Trim() + "\n" + title.Trim();

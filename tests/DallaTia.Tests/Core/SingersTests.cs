@@ -131,19 +131,22 @@ public sealed class SingersTests : IDisposable
     public async Task A_show_presenter_csv_history_is_imported_with_moved_songs_found_in_the_catalog()
     {
         var kept = Song("Kept");
-        await new CatalogService(_db).ImportSongsAsync([new("/songs/Hello.mp3", "Hello, Goodbye", "Beatles", null, false)]);
+        await new CatalogService(_db).ImportSongsAsync([new("/songs/Hello.mp3", "Hello, Goodbye", "Beatles", null, false),
+            new("/songs/One.mp3", "One", "ABBA", "SF001", false), new("/songs/Two.mp3", "Two", "ABBA", "SF001", false)]);
         var csv = Path.Combine(_db.Folder, "history.csv");
+        // Bob's disc is in the catalog, but none of its songs is his.
         File.WriteAllText(csv, $"""
-            Singer,Track Path,Artist,Title,Key
+            Singer,Track Path,Artist,Title,Key,Disc
             Ann,{kept.FilePath},Artist,Kept,2
             ann,"{Path.Combine(_db.Folder, "old", "Hello.mp3")}",Beatles,"Hello, Goodbye",-1
-            Bob,/old/Lost.mp3,Nobody,Lost,
+            Bob,/old/Lost.mp3,Nobody,Lost,,SF001
             ,/x.mp3,No,Singer,0
             """);
         var importer = new ShowPresenterImporter(_db);
 
         Assert.Equal(new ShowPresenterImporter.ImportResult(2, 3, 0, 1, 1), await importer.ImportCsvAsync(csv));
         Assert.Equal(new ShowPresenterImporter.ImportResult(0, 0, 3, 1, 1), await importer.ImportCsvAsync(csv));
+        Assert.Equal("/old/Lost.mp3", (await _singers.GetHistoryAsync((await _singers.GetSingersAsync())[1].Id))[0].FilePath);
         var ann = (await _singers.GetSingersAsync())[0];
         Assert.Equal(new[] { "Kept 2", "Hello, Goodbye -1" }, await HistoryOf(ann.Id));
         Assert.Equal("/songs/Hello.mp3", (await _singers.GetHistoryAsync(ann.Id))[1].FilePath);
