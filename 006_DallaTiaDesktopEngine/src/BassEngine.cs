@@ -142,12 +142,12 @@ private double _endMs;
                  : null)?.Number
           ?? fallback.Number;
 
-        this._karaokeDevice = Pick(this._settings.Settings.KaraokeOutput);
-        this._fillerDevice = Pick(this._settings.Settings.FillerOutput);
+        var karaokeDevice = Pick(this._settings.Settings.KaraokeOutput);
+        var fillerDevice = Pick(this._settings.Settings.FillerOutput);
 
         // Distinct keeps a device shared by both outputs from being started twice, and skipping
         // those in _started keeps a settings change from restarting a device already in use.
-        foreach (var device in new[] { this._karaokeDevice, this._fillerDevice }.Distinct().Where(d => !this._started.Contains(d)))
+        foreach (var device in new[] { karaokeDevice, fillerDevice }.Distinct().Where(d => !this._started.Contains(d)))
         {
             // The device is started at 48000 Hz; one that's already running reports
             // BASS_ERROR_ALREADY, which isn't treated as a failure, so the loop can meet the same
@@ -161,6 +161,10 @@ private double _endMs;
 
             this._started.Add(device);
         }
+
+        // Only outputs that started are used, so one that failed leaves songs on the one in use.
+        this._karaokeDevice = karaokeDevice;
+        this._fillerDevice = fillerDevice;
     }
 
     /// <summary>One of the sound outputs BASS knows about, by its BASS device number.</summary>
