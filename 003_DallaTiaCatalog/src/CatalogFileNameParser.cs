@@ -50,7 +50,9 @@ public static partial class CatalogFileNameParser
         if (SpacedSeparator().IsMatch(baseName))
         {
             parts = Parts(SpacedSeparator().Split(baseName));
-            disc = trailingDisc ? TakeTrailingDisc(parts) : TakeDisc(parts);
+            // Artist-title and title-artist names carry no disc, so none is taken from them.
+            disc = format is CatalogFileNameFormat.ArtistTitle or CatalogFileNameFormat.TitleArtist ? null
+                : trailingDisc ? TakeTrailingDisc(parts) : TakeDisc(parts);
             separator = " - ";
         }
         else

@@ -12,6 +12,7 @@ public class CatalogNameTests
     [InlineData(CatalogFileNameFormat.TitleArtistDisc, "Bohemian Rhapsody - Queen - Disc 5.cdg", "Bohemian Rhapsody", "Queen", "DISC5")]
     [InlineData(CatalogFileNameFormat.ArtistTitle, "Queen - Bohemian Rhapsody.mp3", "Bohemian Rhapsody", "Queen", null)]
     [InlineData(CatalogFileNameFormat.TitleArtist, "Bohemian Rhapsody - Queen.mp3", "Bohemian Rhapsody", "Queen", null)]
+    [InlineData(CatalogFileNameFormat.ArtistTitle, "UB40 - Red Red Wine - Live.mp3", "Red Red Wine - Live", "UB40", null)]
     [InlineData(CatalogFileNameFormat.WholeName, "SC8125-07 - Queen - Bohemian Rhapsody.mp3", "SC8125-07 - Queen - Bohemian Rhapsody", "", null)]
     public void Each_format_parses_its_own_shape(CatalogFileNameFormat format, string name, string song, string artist, string? disc) =>
         Assert.Equal(new CatalogFileNameParser.Result(song, artist, disc!), CatalogFileNameParser.Parse("/songs/" + name, format));
